@@ -408,7 +408,7 @@ namespace GuardoService
 
             if (_SendMailWhenServiceStopped && SettingsHelper.Config.IsSendMailWhenServiceStopped)
             {
-                ThreadPool.QueueUserWorkItem(MailHelper.SendServiceStoppedMail);
+                MailHelper.SendServiceStoppedMail(null);
             }
 
             DbHelper.Dispose();
