@@ -6,7 +6,7 @@ from http.server import BaseHTTPRequestHandler, HTTPServer
 
 class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
-        self.answer("InvalidLicense" if self.path.startswith("/license") else sys.argv[2])
+        self.answer("InvalidLicense" if "license" in self.path else sys.argv[2])
 
     def do_POST(self):
         open("sync.txt", "wb").write(self.rfile.read(int(self.headers["Content-Length"])))

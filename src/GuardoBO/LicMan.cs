@@ -13,7 +13,7 @@ namespace GuardoBO
         {
             if (refresh)
                 SettingsHelper.RefreshConfig();
-            return string.IsNullOrEmpty(SettingsHelper.Config.LicenseKey) || SettingsHelper.Config.LicenseExpire > DateTime.Now ? EnmLicControlResults.Success : EnmLicControlResults.Expired;
+            return ActiveLicenseType == EnmLicenseTypes.Unregistered || SettingsHelper.Config.LicenseExpire > DateTime.Now ? EnmLicControlResults.Success : EnmLicControlResults.Expired;
         }
 
         public static EnmLicControlResults OnLineLicControl()
@@ -21,7 +21,7 @@ namespace GuardoBO
             try
             {
                 using (var client = new WebClient())
-                    return Enum.TryParse(client.DownloadString(SettingsHelper.Config.ServerUrl + "/license?key=" + Uri.EscapeDataString(SettingsHelper.Config.LicenseKey)), out EnmLicControlResults result) ? result : EnmLicControlResults.InvalidLicense;
+                    return Enum.TryParse(client.DownloadString(SettingsHelper.Config.ServerUrl + "/license?key=" + SettingsHelper.Config.LicenseKey), out EnmLicControlResults result) ? result : EnmLicControlResults.InvalidLicense;
             }
             catch (WebException ex) when (ex.Response == null)
             {

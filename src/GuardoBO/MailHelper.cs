@@ -12,7 +12,7 @@ namespace GuardoBO
                 client.Send(SettingsHelper.Config.MailFrom, SettingsHelper.Config.MailTo, subject, body);
         });
 
-        public static void SendServiceStoppedMail(object state) => Send("Service stopped", "The service was stopped at " + DateTime.Now);
+        public static void SendServiceStoppedMail(object state) => Send("Service stopped", "Stopped at " + DateTime.Now);
 
         public static void CheckAndSendDaliyWeeklyMail()
         {

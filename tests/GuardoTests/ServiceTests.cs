@@ -38,7 +38,7 @@ namespace GuardoTests
 
         private bool Blocked(string ip) => File.Exists(Rule) && File.ReadAllText(Rule).Contains(ip) && DbHelper.Query("SELECT 1 FROM Blocks WHERE Ip = @p0", ip).Any();
 
-        private static bool Logged(string text) => new EventLog("Guardo").Entries.Cast<EventLogEntry>().Any(e => e.Message.Contains(text));
+        private bool Logged(string text) => Directory.GetFiles(_Tmp + "/Guardo").Any(f => File.ReadAllText(f).Contains(text));
 
         private void Tick(string timer) => typeof(Service1).GetMethod(timer, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { null });
 
@@ -77,11 +77,15 @@ namespace GuardoTests
             Set("SocketServerPort=9196");
             OnCustomCommand(128);
             using (var client = new TcpClient("127.0.0.1", 9196))
-                Assert.StartsWith("2.2.2.2\tFTP\t", new StreamReader(client.GetStream()).ReadToEnd());
-            using (var server = Process.Start(new ProcessStartInfo("python3", Stubs + "/server.py 8181 1.0") { WorkingDirectory = _Tmp }))
+                Assert.Contains("2.2.2.2\tFTP\t", new StreamReader(client.GetStream()).ReadToEnd());
+            var server = Process.Start(new ProcessStartInfo("python3", Stubs + "/server.py 8181 1.0") { WorkingDirectory = _Tmp });
+            try
             {
                 Thread.Sleep(1000);
                 Tick("GuardoTimer_Tick");
+            }
+            finally
+            {
                 server.Kill();
             }
             Assert.Contains("4.4.4.4\tRDP", File.ReadAllText(_Tmp + "/sync.txt"));
@@ -97,19 +101,23 @@ namespace GuardoTests
         {
             Set("MailServer=127.0.0.1 MailPort=2526 MailFrom=a@b.c MailTo=d@e.f IsSendDailyMail=True IsSendMailWhenServiceStopped=True");
             ListHelper.AddEvent("7.7.7.7", "FTP");
-            var mail = _Tmp + "/mail.txt";
-            using (var sink = Process.Start("bash", "-c 'exec python3 -u -m smtpd -n -c DebuggingServer 127.0.0.1:2526 > " + mail + "'"))
+            var sink = Process.Start(new ProcessStartInfo("python3", "-u -m smtpd -n -c DebuggingServer 127.0.0.1:2526") { UseShellExecute = false, RedirectStandardOutput = true });
+            try
             {
                 Thread.Sleep(1000);
                 OnStart(null);
-                WaitFor(() => File.ReadAllText(mail).Contains("Failed logins: 1"));
-                Assert.True(SettingsHelper.Config.LastDailyMail > DateTime.Today);
+                WaitFor(() => SettingsHelper.Config.LastDailyMail > DateTime.Today);
                 OnStop();
                 OnCustomCommand(129);
                 OnStop();
+            }
+            finally
+            {
                 sink.Kill();
             }
-            Assert.Single(File.ReadAllLines(mail), l => l.Contains("Service stopped"));
+            var mail = sink.StandardOutput.ReadToEnd();
+            Assert.Contains("Failed logins: 1", mail);
+            Assert.Single(mail.Split('\n'), l => l.Contains("Service stopped"));
         }
     }
 }

@@ -62,6 +62,10 @@ namespace GuardoBO.Service
                 client.UploadString(SettingsHelper.Config.ServerUrl + "/sync", string.Join("\n", Query("SELECT Ip, Source FROM Blocks").Select(r => r[0] + "\t" + r[1])));
         });
 
-        public static void Dispose() => _Connection?.Dispose();
+        public static void Dispose()
+        {
+            lock (_Path)
+                _Connection?.Dispose();
+        }
     }
 }

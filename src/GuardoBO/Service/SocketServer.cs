@@ -26,17 +26,17 @@ namespace GuardoBO.Service
             }
             _Listener = listener;
             IsServerRunning = true;
-            new Thread(() => Accept(listener)) { IsBackground = true }.Start();
+            new Thread(Accept) { IsBackground = true }.Start(listener);
             return true;
         }
 
-        private static void Accept(TcpListener listener)
+        private static void Accept(object listener)
         {
             try
             {
                 while (true)
                 {
-                    var client = listener.AcceptTcpClient();
+                    var client = ((TcpListener)listener).AcceptTcpClient();
                     LogManager.Try(() =>
                     {
                         using (client)

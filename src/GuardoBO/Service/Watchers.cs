@@ -23,8 +23,7 @@ namespace GuardoBO.Service
                 var file = new DirectoryInfo(folder).GetFiles("*.log").OrderBy(f => f.LastWriteTimeUtc).LastOrDefault()?.FullName;
                 if (file == null)
                     return;
-                if (file != current)
-                    seen = 0;
+                seen = file == current ? seen : 0;
                 current = file;
                 string[] lines, fields = null;
                 using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
@@ -44,11 +43,7 @@ namespace GuardoBO.Service
             };
             if (!readOldLogs)
                 read(false);
-            return new Timer(o => LogManager.Try(() =>
-            {
-                lock (read)
-                    read(true);
-            }), null, 0, 2000);
+            return new Timer(o => LogManager.Try(() => read(true)), null, 0, 2000);
         }
     }
 
