@@ -81,7 +81,7 @@ namespace GuardoService
 
                         FireWallHelper.RefreshFirewallRule();
 
-                        if (_SocketServer.IsServerRunning && _SocketServer.GetActivePort() != SettingsHelper.Config.SocketServerPort)
+                        if (_SocketServer?.IsServerRunning == true && _SocketServer.GetActivePort() != SettingsHelper.Config.SocketServerPort)
                         {
                             _SocketServer.StopServer();
 
@@ -142,6 +142,7 @@ namespace GuardoService
                         "Database connection could not be created.",
                         "Service stopped",
                         "The service could not be started.");
+                Stop();
                 return;
             }
 
@@ -278,7 +279,7 @@ namespace GuardoService
         /// <param name="start"></param>
         private void ServiceWatchTimer_Tick(object start)
         {
-            ServiceWatchTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            ServiceWatchTimer?.Change(Timeout.Infinite, Timeout.Infinite);
 
             if (!GuardoBO.Service.DbHelper.IsDatabaseExist())
             {

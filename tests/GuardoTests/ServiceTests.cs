@@ -54,8 +54,9 @@ namespace GuardoTests
         {
             File.Move("Guardo.db", "Guardo.db.1");
             OnStart(null);
-            Assert.True(Logged("Database connection could not be created.") && !Directory.Exists(_Tmp + "/rules"));
+            Assert.True(Logged("Database connection could not be created.") && !DbHelper.Query("SELECT 1").Any());
             File.Move("Guardo.db.1", "Guardo.db");
+            DbHelper.PrepareConnections();
             Set("LicenseKey=K LicenseType=Trial LicenseExpire=2020-01-01");
             OnStart(null);
             WaitFor(() => Logged("Local license control failed: Expired") && !DbHelper.Query("SELECT 1").Any());

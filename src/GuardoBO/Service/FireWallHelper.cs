@@ -9,7 +9,7 @@ namespace GuardoBO.Service
     {
         private static Timer _Scheduler;
 
-        internal static string Run(string file, string args)
+        private static string Run(string file, string args)
         {
             var output = "";
             LogManager.Try(() => output = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.ReadToEnd());

@@ -12,7 +12,7 @@ namespace GuardoBO.Service
 
     internal static class LogFileWatcher
     {
-        internal static Timer Start(string folder, string field, string value, string source, bool readOldLogs, string ipField = "c-ip", Action<string> onMatch = null)
+        public static Timer Start(string folder, string field, string value, string source, bool readOldLogs, string ipField = "c-ip", Action<string> onMatch = null)
         {
             if (!Directory.Exists(folder))
                 return null;
