@@ -20,9 +20,9 @@ namespace GuardoService
 
         private Timer LicenseControlTimer = null;
 
-        private readonly int LICENSE_CONTROL_TIMER_PERIYOD = 5 * 60 * 1000; //5 minute
+        private readonly int SERVICE_WATCH_TIMER_PERIOD = 5 * 60 * 1000; //5 minute
 
-        private readonly int LICENSE_CONTROL_SERVER_TIMER_PERIYOD = 180 * 60 * 1000; //3 hour
+        private readonly int LICENSE_CONTROL_SERVER_TIMER_PERIOD = 180 * 60 * 1000; //3 hour
 
         private SocketServer _SocketServer = null;
 
@@ -270,9 +270,9 @@ namespace GuardoService
                 DbHelper.SyncWithServer();
             });
 
-            ServiceWatchTimer = new Timer(new TimerCallback(ServiceWatchTimer_Tick), null, LICENSE_CONTROL_TIMER_PERIYOD, LICENSE_CONTROL_TIMER_PERIYOD);
+            ServiceWatchTimer = new Timer(new TimerCallback(ServiceWatchTimer_Tick), null, SERVICE_WATCH_TIMER_PERIOD, SERVICE_WATCH_TIMER_PERIOD);
 
-            LicenseControlTimer = new Timer(new TimerCallback(GuardoTimer_Tick), null, LICENSE_CONTROL_SERVER_TIMER_PERIYOD, LICENSE_CONTROL_SERVER_TIMER_PERIYOD);
+            LicenseControlTimer = new Timer(new TimerCallback(GuardoTimer_Tick), null, LICENSE_CONTROL_SERVER_TIMER_PERIOD, LICENSE_CONTROL_SERVER_TIMER_PERIOD);
         }
 
         // service watch timer
@@ -332,7 +332,7 @@ namespace GuardoService
             }
 
             if (this.ServiceWatchTimer != null)
-                this.ServiceWatchTimer.Change(LICENSE_CONTROL_TIMER_PERIYOD, LICENSE_CONTROL_TIMER_PERIYOD);
+                this.ServiceWatchTimer.Change(SERVICE_WATCH_TIMER_PERIOD, SERVICE_WATCH_TIMER_PERIOD);
         }
 
         #endregion Private Methods
