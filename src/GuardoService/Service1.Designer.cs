@@ -100,8 +100,8 @@ namespace GuardoService
             }
         }
 
-        /// <param name="start"></param>
-        private void GuardoTimer_Tick(object start)
+        /// <param name="state"></param>
+        private void LicenseControlTimer_Tick(object state)
         {
             if (LicMan.ActiveLicenseType == EnmLicenseTypes.Trial || LicMan.ActiveLicenseType == EnmLicenseTypes.Subscription)
             {
@@ -272,12 +272,12 @@ namespace GuardoService
 
             ServiceWatchTimer = new Timer(new TimerCallback(ServiceWatchTimer_Tick), null, SERVICE_WATCH_TIMER_PERIOD, SERVICE_WATCH_TIMER_PERIOD);
 
-            LicenseControlTimer = new Timer(new TimerCallback(GuardoTimer_Tick), null, LICENSE_CONTROL_SERVER_TIMER_PERIOD, LICENSE_CONTROL_SERVER_TIMER_PERIOD);
+            LicenseControlTimer = new Timer(new TimerCallback(LicenseControlTimer_Tick), null, LICENSE_CONTROL_SERVER_TIMER_PERIOD, LICENSE_CONTROL_SERVER_TIMER_PERIOD);
         }
 
         // service watch timer
-        /// <param name="start"></param>
-        private void ServiceWatchTimer_Tick(object start)
+        /// <param name="state"></param>
+        private void ServiceWatchTimer_Tick(object state)
         {
             ServiceWatchTimer?.Change(Timeout.Infinite, Timeout.Infinite);
 

@@ -83,7 +83,7 @@ namespace GuardoTests
             try
             {
                 Thread.Sleep(1000);
-                Tick("GuardoTimer_Tick");
+                Tick("LicenseControlTimer_Tick");
             }
             finally
             {
