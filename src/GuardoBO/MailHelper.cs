@@ -14,7 +14,7 @@ namespace GuardoBO
 
         public static void SendServiceStoppedMail(object state) => Send("Service stopped", "Stopped at " + DateTime.Now);
 
-        public static void CheckAndSendDaliyWeeklyMail()
+        public static void CheckAndSendDailyWeeklyMail()
         {
             if (SettingsHelper.Config.IsSendDailyMail && SettingsHelper.Config.LastDailyMail < DateTime.Today)
                 SendReport("Daily", "LastDailyMail", SettingsHelper.Config.LastDailyMail);

@@ -199,8 +199,8 @@ namespace GuardoService
                 // sql log fail enable
                 ServiceHelper.EnableSqlFailLog();
 
-                // daliy/weekly mail controls
-                MailHelper.CheckAndSendDaliyWeeklyMail();
+                // daily/weekly mail controls
+                MailHelper.CheckAndSendDailyWeeklyMail();
             });
 
             ListHelper.ClearExpiredBlocks();
@@ -310,8 +310,8 @@ namespace GuardoService
             ListHelper.ClearExpiredBlocks();
             ListHelper.ClearAllEventUnDeleteds();
 
-            // daliy/weekly mail controls
-            MailHelper.CheckAndSendDaliyWeeklyMail();
+            // daily/weekly mail controls
+            MailHelper.CheckAndSendDailyWeeklyMail();
 
             if (!_SocketServer.IsServerRunning)
             {
