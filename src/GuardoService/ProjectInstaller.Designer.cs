@@ -21,7 +21,6 @@ namespace GuardoService
 
         #region Private Methods
 
-        /// <param name="disposing"></param>
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))

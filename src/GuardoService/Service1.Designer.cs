@@ -47,7 +47,6 @@ namespace GuardoService
 
         #region Private Methods
 
-        /// <param name="disposing"></param>
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
@@ -63,7 +62,6 @@ namespace GuardoService
             this.ServiceName = "Service1";
         }
 
-        /// <param name="command"></param>
         protected override void OnCustomCommand(int command)
         {
             base.OnCustomCommand(command);
@@ -100,7 +98,6 @@ namespace GuardoService
             }
         }
 
-        /// <param name="state"></param>
         private void LicenseControlTimer_Tick(object state)
         {
             if (LicMan.ActiveLicenseType == EnmLicenseTypes.Trial || LicMan.ActiveLicenseType == EnmLicenseTypes.Subscription)
@@ -131,7 +128,6 @@ namespace GuardoService
             GC.Collect();
         }
 
-        /// <param name="args"></param>
         protected override void OnStart(string[] args)
         {
             base.OnStart(args);
@@ -276,7 +272,6 @@ namespace GuardoService
         }
 
         // service watch timer
-        /// <param name="state"></param>
         private void ServiceWatchTimer_Tick(object state)
         {
             ServiceWatchTimer?.Change(Timeout.Infinite, Timeout.Infinite);
