@@ -132,7 +132,7 @@ namespace GuardoService
         {
             base.OnStart(args);
 
-            if (!GuardoBO.Service.DbHelper.IsDatabaseExist())
+            if (!DbHelper.IsDatabaseExist())
             {
                 LogManager.WriteEventLog(
                         "Database connection could not be created.",
@@ -144,7 +144,7 @@ namespace GuardoService
 
             Exception err = null;
 
-            if (!GuardoBO.Service.DbHelper.CheckDbConnection(out err))
+            if (!DbHelper.CheckDbConnection(out err))
             {
                 LogManager.WriteEventLog(
                         "Database Connection Warning",
@@ -276,7 +276,7 @@ namespace GuardoService
         {
             ServiceWatchTimer?.Change(Timeout.Infinite, Timeout.Infinite);
 
-            if (!GuardoBO.Service.DbHelper.IsDatabaseExist())
+            if (!DbHelper.IsDatabaseExist())
             {
                 LogManager.WriteEventLog(
                         "Database connection could not be created.",
