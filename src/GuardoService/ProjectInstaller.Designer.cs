@@ -17,10 +17,6 @@ namespace GuardoService
 
         #endregion Public Constructors
 
-
-
-        #region Private Methods
-
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
@@ -29,7 +25,6 @@ namespace GuardoService
             }
             base.Dispose(disposing);
         }
-        #region Protected Methods
 
         private void InitializeComponent()
         {
@@ -56,10 +51,6 @@ namespace GuardoService
             this.serviceInstaller1});
 
         }
-
-        #endregion Protected Methods
-
-        #endregion Private Methods
 
         private System.ComponentModel.IContainer components = null;
 

@@ -43,10 +43,6 @@ namespace GuardoService
 
         #endregion Public Constructors
 
-
-
-        #region Private Methods
-
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
@@ -329,8 +325,6 @@ namespace GuardoService
             if (this.ServiceWatchTimer != null)
                 this.ServiceWatchTimer.Change(SERVICE_WATCH_TIMER_PERIOD, SERVICE_WATCH_TIMER_PERIOD);
         }
-
-        #endregion Private Methods
 
         #region Protected Methods
 
