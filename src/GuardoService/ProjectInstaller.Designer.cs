@@ -1,6 +1,5 @@
 namespace GuardoService
 {
-    using System.Collections.Generic;
     using System.ComponentModel;
     using System.Configuration.Install;
     using System.ServiceProcess;

@@ -5,7 +5,6 @@ namespace GuardoService
     using GuardoBO.Types;
     using System;
     using System.ComponentModel;
-    using System.Data.SqlClient;
     using System.Diagnostics;
     using System.ServiceProcess;
     using System.Threading;
